@@ -1,0 +1,19 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace b
+{
+[Serializable]
+internal class OpenMPWithMultipleAppdomainsException : Exception
+{
+    // Methods
+    protected OpenMPWithMultipleAppdomainsException(SerializationInfo info, StreamingContext context)
+        : base(info, context)
+    {
+    }
+
+    public OpenMPWithMultipleAppdomainsException()
+    {
+    }
+}
+}
