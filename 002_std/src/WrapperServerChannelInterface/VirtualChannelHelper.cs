@@ -11,6 +11,27 @@ namespace WrapperServerChannelInterface
         private static VirtualChannelHelper _instance;
         private VirtualChannel channel;
         private Thread thReceiveLoop;
+        private const string ChannelName = "MFWCTX";
+
+        private VirtualChannelHelper()
+        {
+            this.channel = new VirtualChannel(-1 /* current session */, ChannelName);
+            this.thReceiveLoop = new Thread(new ThreadStart(this.ReceiveLoop));
+            this.thReceiveLoop.IsBackground = true;
+            this.thReceiveLoop.Start();
+        }
+
+        private void ReceiveLoop()
+        {
+            string data;
+            while ((data = this.channel.ReadData()) != "@&*$") // the channel's marker for an invalid handle
+            {
+                if (data.Length != 0)
+                {
+                    this.RaiseDataReceivedEvent(new DataReceivedEventArgs(data));
+                }
+            }
+        }
 
         public event EventHandler<DataReceivedEventArgs> DataReceived
         {
@@ -47,6 +68,7 @@ namespace WrapperServerChannelInterface
         public static VirtualChannelHelper GetDefault(string libPath)
         {
             VirtualChannelAssemblyLoader.path = libPath + "MFWCtxServerChannel.dll";
+            AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(VirtualChannelAssemblyLoader.MyHandler);
             if (_instance == null)
             {
                 _instance = new VirtualChannelHelper();
