@@ -109,7 +109,8 @@ public class VirtualChannelTests
     [Fact]
     public void DebugLogIsWrittenOnlyWithTheMarkerFile()
     {
-        string appData = Directory.CreateTempSubdirectory().FullName;
+        string root = Directory.CreateTempSubdirectory().FullName; // holds the logs folder too: on Linux it stands beside ApplicationData
+        string appData = Directory.CreateDirectory(Path.Combine(root, "config")).FullName;
         string saved = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", appData);
         try
@@ -131,7 +132,7 @@ public class VirtualChannelTests
         finally
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", saved);
-            Directory.Delete(appData, true);
+            Directory.Delete(root, true);
         }
     }
 
