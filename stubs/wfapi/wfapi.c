@@ -34,11 +34,18 @@ static const char *client_dir(void)
     return dir ? dir : "wfapi-client";
 }
 
+/* the channel behind a handle that is open, else NULL */
+static channel *open_handle(void *handle)
+{
+    channel *c = handle;
+    return c >= handles && c < handles + MAX_HANDLES && c->used ? c : NULL;
+}
+
 /* the channel behind a handle that is open on a session still logged on, else NULL */
 static channel *valid(void *handle)
 {
-    channel *c = handle;
-    if (c < handles || c >= handles + MAX_HANDLES || !c->used)
+    channel *c = open_handle(handle);
+    if (!c)
         return NULL;
     for (int i = 0; i < logged_off_count; i++)
         if (logged_off[i] == c->session)
@@ -60,6 +67,18 @@ static int channel_path(void *handle, const char *file, char *path)
         return fail(ERROR_INVALID_HANDLE);
     snprintf(path, PATH_MAX * 2, "%s/%s", c->dir, file);
     return 1;
+}
+
+/* opens a file in the channel's folder; NULL with error 6 on an invalid handle, 2 when it can't be opened */
+static FILE *channel_file(void *handle, const char *file, const char *mode)
+{
+    char path[PATH_MAX * 2];
+    if (!channel_path(handle, file, path))
+        return NULL;
+    FILE *f = fopen(path, mode);
+    if (!f)
+        errno = ERROR_FILE_NOT_FOUND;
+    return f;
 }
 
 static int not_hidden(const struct dirent *entry)
@@ -102,8 +121,8 @@ void *WFVirtualChannelOpen(void *server, int sessionId, const char *name)
 
 int WFVirtualChannelClose(void *handle)
 {
-    channel *c = handle;
-    if (c < handles || c >= handles + MAX_HANDLES || !c->used)
+    channel *c = open_handle(handle);
+    if (!c)
         return fail(ERROR_INVALID_HANDLE);
     c->used = 0;
     return 1;
@@ -130,12 +149,9 @@ int WFVirtualChannelRead(void *handle, int timeout, char *buffer, int size, int 
 
 int WFVirtualChannelWrite(void *handle, const char *buffer, int length, int *bytesWritten)
 {
-    char path[PATH_MAX * 2];
-    if (!channel_path(handle, "to-client", path))
-        return 0;
-    FILE *f = fopen(path, "ab");
+    FILE *f = channel_file(handle, "to-client", "ab");
     if (!f)
-        return fail(ERROR_FILE_NOT_FOUND);
+        return 0;
     *bytesWritten = (int)fwrite(buffer, 1, length, f);
     fclose(f);
     return 1;
@@ -143,12 +159,9 @@ int WFVirtualChannelWrite(void *handle, const char *buffer, int length, int *byt
 
 int WFVirtualChannelQuery(void *handle, int queryType, void **buffer, int *bytesReturned)
 {
-    char path[PATH_MAX * 2];
-    if (!channel_path(handle, "client-data", path))
-        return 0;
-    FILE *f = fopen(path, "rb");
+    FILE *f = channel_file(handle, "client-data", "rb");
     if (!f)
-        return fail(ERROR_FILE_NOT_FOUND);
+        return 0;
     fseek(f, 0, SEEK_END);
     long size = ftell(f);
     rewind(f);
