@@ -20,22 +20,16 @@ internal static class Module1
         uint capacity = *(uint*)(((byte*)_Left) + 20);
         if (count > capacity)
         {
-            int block = (int)Marshal.AllocHGlobal((int)(count + 1) * 2);
-            Buffer.MemoryCopy(source + offset, (void*)block, (count + 1) * 2, count * 2);
             if (8 <= capacity)
             {
                 delete(*(int*)_Left);
             }
-            *(int*)_Left = block;
-            *(uint*)(((byte*)_Left) + 20) = count;
+            *(int*)_Left = (int)Marshal.AllocHGlobal((int)(count + 1) * 2);
+            *(uint*)(((byte*)_Left) + 20) = capacity = count;
         }
-        else
-        {
-            char* target = (8 <= capacity) ? (char*)*(int*)_Left : (char*)_Left;
-            Buffer.MemoryCopy(source + offset, target, (capacity + 1) * 2, count * 2);
-        }
-        char* chars = (8 <= *(uint*)(((byte*)_Left) + 20)) ? (char*)*(int*)_Left : (char*)_Left;
-        chars[count] = '\0';
+        char* target = (8 <= capacity) ? (char*)*(int*)_Left : (char*)_Left;
+        Buffer.MemoryCopy(source + offset, target, (capacity + 1) * 2, count * 2);
+        target[count] = '\0';
         *(uint*)(((byte*)_Left) + 16) = count;
     }
 
