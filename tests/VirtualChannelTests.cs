@@ -100,7 +100,7 @@ public class VirtualChannelTests
     {
         Client.Offer("CLOSE");
         using var channel = new VirtualChannel(42, "CLOSE");
-        channel.CloseChannel();
+        Assert.NotEqual(0, channel.CloseChannel());
         Assert.Contains("42", File.ReadAllLines(Path.Combine("wfapi-client", "logged-off")));
         Client.Send("CLOSE", "1", "too late");
         Assert.Equal("@&*$", channel.ReadData());

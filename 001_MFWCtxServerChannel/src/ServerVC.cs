@@ -439,7 +439,7 @@ namespace MFWCtxServerChannel
         public int CloseChannel()
         {
             Logger.CloseFileLog();
-            return UnsafeNativeMethods.WFLogoffSession(m_channelHandle, SessionId, 1);
+            return UnsafeNativeMethods.WFLogoffSession(IntPtr.Zero /* current server */, SessionId, 1);
         }
 
     }

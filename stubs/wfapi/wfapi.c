@@ -193,8 +193,11 @@ int WFVirtualChannelPurgeOutput(void *handle)
     return 1;
 }
 
+/* server: NULL, the current server, is the only server here */
 int WFLogoffSession(void *server, int sessionId, int wait)
 {
+    if (server)
+        return fail(ERROR_INVALID_HANDLE);
     if (logged_off_count < MAX_SESSIONS)
         logged_off[logged_off_count++] = sessionId;
     char path[PATH_MAX];
