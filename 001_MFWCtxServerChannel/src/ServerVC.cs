@@ -339,8 +339,8 @@ namespace MFWCtxServerChannel
                 IntPtr dataPtr = Marshal.ReadIntPtr(ppBuffer); 
                 dataRead = new byte[bytesReadTest];
                 Marshal.Copy(dataPtr, dataRead, 0, bytesReadTest);
-                Logger.WriteLine(Marshal.PtrToStringUni(dataPtr));
-                Marshal.FreeHGlobal(dataPtr);
+                Logger.WriteLine(Marshal.PtrToStringUni(dataPtr, bytesReadTest / 2));
+                UnsafeNativeMethods.WFFreeMemory(dataPtr);
             }
             
             Marshal.FreeHGlobal(pBytes);
@@ -761,6 +761,8 @@ namespace MFWCtxServerChannel
         internal static extern int WFVirtualChannelPurgeOutput(IntPtr channelHandle);
         [DllImport("wfapi.dll", SetLastError = true)]
         internal static extern int WFVirtualChannelQuery(IntPtr channelHandle, int queryType, IntPtr buffer, IntPtr bytesRead);   
+        [DllImport("wfapi.dll", SetLastError = true)]
+        internal static extern void WFFreeMemory(IntPtr memory);
        
    }
     enum ModuleType

@@ -1,4 +1,4 @@
-/* Stand-in for the terminal server's virtual channel API (wfapi.dll): the eight functions that
+/* Stand-in for the terminal server's virtual channel API (wfapi.dll): the nine functions that
  * MFWCtxServerChannel's UnsafeNativeMethods declares. The client end is a folder:
  * $WFAPI_CLIENT_DIR, else wfapi-client in the current directory.
  *   <channel>/              a channel the client offers
@@ -170,6 +170,12 @@ int WFVirtualChannelQuery(void *handle, int queryType, void **buffer, int *bytes
     fclose(f);
     *buffer = data;
     return 1;
+}
+
+/* releases what Query returned */
+void WFFreeMemory(void *memory)
+{
+    free(memory);
 }
 
 int WFVirtualChannelPurgeInput(void *handle)
