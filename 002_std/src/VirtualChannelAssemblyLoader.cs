@@ -7,6 +7,10 @@ internal class VirtualChannelAssemblyLoader
 
     internal static Assembly MyHandler(object source, ResolveEventArgs e)
     {
+        if (new AssemblyName(e.Name).Name != "MFWCtxServerChannel")
+        {
+            return null;
+        }
         return Assembly.LoadFile(path);
     }
 }
