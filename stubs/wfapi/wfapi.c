@@ -165,7 +165,7 @@ int WFVirtualChannelQuery(void *handle, int queryType, void **buffer, int *bytes
     fseek(f, 0, SEEK_END);
     long size = ftell(f);
     rewind(f);
-    char *data = calloc(size + 2, 1); /* two zero bytes past the data, not counted */
+    char *data = malloc(size);
     *bytesReturned = (int)fread(data, 1, size, f);
     fclose(f);
     *buffer = data;
