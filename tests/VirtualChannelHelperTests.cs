@@ -51,7 +51,7 @@ public class VirtualChannelHelperTests
             RedirectStandardOutput = true,
         };
         start.ArgumentList.Add(Path.Combine(root, "example", output, "Example.dll"));
-        start.ArgumentList.Add(Path.Combine(root, "001_MFWCtxServerChannel", output));
+        start.ArgumentList.Add(Path.Combine(root, "MFWCtxServerChannel", output));
         start.Environment["LD_LIBRARY_PATH"] = AppContext.BaseDirectory;
         Assert.False(File.Exists(Path.Combine(root, "example", output, "MFWCtxServerChannel.dll")));
         using Process example = Process.Start(start);
