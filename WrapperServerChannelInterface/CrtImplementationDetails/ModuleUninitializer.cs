@@ -75,11 +75,9 @@ internal class ModuleUninitializer : Stack
         }
     }
 
-    // Fields
     private static object @lock;
     internal static ModuleUninitializer _ModuleUninitializer;
 
-    // Methods
     [SecurityCritical]
     static ModuleUninitializer()
     {

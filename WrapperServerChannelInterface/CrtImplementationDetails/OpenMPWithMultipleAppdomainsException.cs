@@ -6,7 +6,6 @@ namespace CrtImplementationDetails
 [Serializable]
 internal class OpenMPWithMultipleAppdomainsException : Exception
 {
-    // Methods
     protected OpenMPWithMultipleAppdomainsException(SerializationInfo info, StreamingContext context)
         : base(info, context)
     {

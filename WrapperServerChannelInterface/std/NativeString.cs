@@ -8,7 +8,6 @@ namespace std
     [StructLayout(LayoutKind.Sequential, Size = 28), NativeCppClass, UnsafeValueType]
     [Microsoft.VisualC.DebugInfoInPDB, MiscellaneousBits(64)]
     internal struct NativeString {
-    // Methods
         [SpecialName]
     public static unsafe void CopyConstruct(NativeString* _Left, NativeString* _Right)
     {
