@@ -8,7 +8,7 @@ using std;
 internal static class Module1
 {
     // assigns count characters of _Right, from position offset, to _Left
-    internal static unsafe void oz(NativeString* _Left, NativeString* _Right, uint offset, uint count)
+    internal static unsafe void assign(NativeString* _Left, NativeString* _Right, uint offset, uint count)
     {
         uint rightLength = *(uint*)(((byte*)_Right) + 16);
         if (offset > rightLength)

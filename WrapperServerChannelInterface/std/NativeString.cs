@@ -14,7 +14,7 @@ namespace std
         *(int*) (((byte*) _Left) + 20) = 7;
         *(int*) (((byte*) _Left) + 0x10) = 0;
         *((short*) _Left) = 0;
-        Module1.oz(_Left, _Right, 0, uint.MaxValue);
+        Module1.assign(_Left, _Right, 0, uint.MaxValue);
     }
 
         [SpecialName]
