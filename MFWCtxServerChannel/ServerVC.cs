@@ -320,7 +320,7 @@ namespace MFWCtxServerChannel
         #region private variables
         private bool m_disposed = false;
         static int ErrorCount = 0;
-        private String conststring = "@&*$";
+        private String m_invalidHandleMarker = "@&*$";
         #endregion
         public byte[] QueryClientData()
         {
@@ -328,24 +328,24 @@ namespace MFWCtxServerChannel
             IntPtr ppBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(System.IntPtr)));
             IntPtr pBytes = Marshal.AllocHGlobal(4);
             // The number of bytes to copy into the buffer that is passed back
-            int bytesRead = UnsafeNativeMethods.WFVirtualChannelQuery(m_channelHandle, 0 /* client data */, ppBuffer, pBytes);
+            int bOk = UnsafeNativeMethods.WFVirtualChannelQuery(m_channelHandle, 0 /* client data */, ppBuffer, pBytes);
             int errorCode = Marshal.GetLastWin32Error();
             byte[] dataRead = null;           
-            if (bytesRead != 0)
+            if (bOk != 0)
             {
                 // get num of bytes that were read
                 Logger.WriteLine("Some data queried");
-                int bytesReadTest = Marshal.ReadInt32(pBytes);
+                int bytesRead = Marshal.ReadInt32(pBytes);
                 IntPtr dataPtr = Marshal.ReadIntPtr(ppBuffer); 
-                dataRead = new byte[bytesReadTest];
-                Marshal.Copy(dataPtr, dataRead, 0, bytesReadTest);
-                Logger.WriteLine(Marshal.PtrToStringUni(dataPtr, bytesReadTest / 2));
+                dataRead = new byte[bytesRead];
+                Marshal.Copy(dataPtr, dataRead, 0, bytesRead);
+                Logger.WriteLine(Marshal.PtrToStringUni(dataPtr, bytesRead / 2));
                 UnsafeNativeMethods.WFFreeMemory(dataPtr);
             }
             
             Marshal.FreeHGlobal(pBytes);
             Marshal.FreeHGlobal(ppBuffer);
-            if (bytesRead != 0)
+            if (bOk != 0)
             {
                 Logger.WriteLine("returning queried data");
                 return dataRead;
@@ -388,7 +388,7 @@ namespace MFWCtxServerChannel
                 dataRead = String.Empty;
                 if ( errorCode == -2147024890 /* 0x80070006 - Invalid handle */) 
                 {
-                    dataRead = conststring;
+                    dataRead = m_invalidHandleMarker;
                 }
                 Logger.WriteLine("Data not read bok is " + bOk);
             }
@@ -408,16 +408,16 @@ namespace MFWCtxServerChannel
                 throw new ArgumentNullException("buffer");
             }
             IntPtr pBytes = Marshal.AllocHGlobal(4);
-            int lenWrite = UnsafeNativeMethods.WFVirtualChannelWrite(m_channelHandle, buffer, bufferLength, pBytes);
+            int bOk = UnsafeNativeMethods.WFVirtualChannelWrite(m_channelHandle, buffer, bufferLength, pBytes);
             int errorCode=0;
-            if (lenWrite == 0)
+            if (bOk == 0)
             {
                  errorCode = Marshal.GetLastWin32Error();
             }
-            int len=lenWrite!=0?Marshal.ReadInt32(pBytes):0;            
+            int len=bOk!=0?Marshal.ReadInt32(pBytes):0;            
             Logger.WriteLine(string.Format("dataWritten: int write data {0}",len));            
             Logger.WriteLine(string.Format("errorCode: write data {0}", errorCode));
-            Logger.WriteLine(string.Format("bOk: write data {0}", lenWrite));   
+            Logger.WriteLine(string.Format("bOk: write data {0}", bOk));   
             Marshal.FreeHGlobal(pBytes);
             return errorCode;
 
