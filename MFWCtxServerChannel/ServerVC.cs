@@ -25,8 +25,7 @@ namespace MFWCtxServerChannel
 
                 if (File.Exists(debugFile)) // If citrix.debug file is not present then we will not enable any logging
                 {
-                    Process proc = new Process();
-                    proc = Process.GetCurrentProcess();
+                    Process proc = Process.GetCurrentProcess();
                     String userName = Environment.UserDomainName + "_" + Environment.UserName;
                     fileLog = File.CreateText(Path.Combine(logDir, "ServerVC_" + userName + proc.Id.ToString() + "_log.txt"));
                     fileLog.AutoFlush = true;
@@ -604,7 +603,7 @@ namespace MFWCtxServerChannel
        }
        public override int GetHashCode()
        {
-           return (int)((MaximumWindowSize.GetHashCode() << 16) | WindowSize.GetHashCode());
+           return (MaximumWindowSize.GetHashCode() << 16) | WindowSize.GetHashCode();
        }
        public static bool operator ==(VirtualDriverFlowAck left, VirtualDriverFlowAck right)
        {
@@ -643,7 +642,7 @@ namespace MFWCtxServerChannel
        }
        public override int GetHashCode()
        {
-           return (int)((MaximumByteCount.GetHashCode()<<16) | MaximumWindowSize.GetHashCode());
+           return (MaximumByteCount.GetHashCode()<<16) | MaximumWindowSize.GetHashCode();
            
        }
        public static bool operator ==(VirtualDriverFlowCdm left, VirtualDriverFlowCdm right)
