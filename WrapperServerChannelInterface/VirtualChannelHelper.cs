@@ -58,10 +58,10 @@ namespace WrapperServerChannelInterface
 
         private void RaiseDataReceivedEvent(DataReceivedEventArgs e)
         {
-            EventHandler<DataReceivedEventArgs> t = this.dataReceivedHandlers;
-            if (t != null)
+            EventHandler<DataReceivedEventArgs> handler = this.dataReceivedHandlers;
+            if (handler != null)
             {
-                t(this, e);
+                handler(this, e);
             }
         }
 
